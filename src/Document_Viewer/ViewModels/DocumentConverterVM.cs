@@ -917,7 +917,7 @@ namespace Document_Viewer.ViewModels
                             XPSConverter.Convert(filePath, selectedFormats, outputFolder, m_ToolVersion, _logger, fileSize, cancellationToken);
                             break;
                         case "oxps":
-                            OXPSConverter.Convert(filePath, selectedFormats, outputFolder, m_ToolVersion, _logger, fileSize, cancellationToken);
+                            XPSConverter.Convert(filePath, selectedFormats, outputFolder, m_ToolVersion, _logger, fileSize, cancellationToken);
                             break;
                         default:
                             throw new NotSupportedException($"Format '{ext}' is not supported.");

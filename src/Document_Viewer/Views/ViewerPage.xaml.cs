@@ -80,6 +80,8 @@ namespace Document_Viewer.Views
                 var vm = new MainViewModel(
               new ObservableCollection<FileItem>(Files), m_ToolVersion);
                 vm.ReleasePreviewRequested += ReleaseForBack;
+                // Remove All clears this copy before the page's Files, so a reset checks each file in Files.
+                vm.File.CollectionChanged += (s, e) => { if (e.Action != System.Collections.Specialized.NotifyCollectionChangedAction.Add) foreach (FileItem item in e.OldItems ?? Files) ClearPreviewIfFileRemoved(item); };
                 DataContext = vm;
                 PreviewBrowser.LoadCompleted += PreviewBrowser_LoadCompleted;
                 PreviewBrowser.ObjectForScripting = new PreviewScriptBridge(this);
@@ -837,8 +839,8 @@ $@"<div class=""xps-page"" data-page=""{pageNumber}"">
         private string BuildLazyOxpsPageShell(string initialBatchHtml, int totalPages)
         {
             // The shell is a verbatim string, not an interpolated one, so the doubled braces in
-            // its CSS reach the browser as written. Placeholders are filled with string.Replace
-            // rather than by interpolation.
+            // its CSS are turned back into single braces once it is built (its script uses
+            // single braces). Placeholders are filled with string.Replace, not by interpolation.
             string shell = @"
 <!DOCTYPE html>
 <html>
@@ -1083,7 +1085,7 @@ __INITIAL_BATCH__
 
 </body>
 
-</html>";
+</html>".Replace("{{", "{").Replace("}}", "}");
 
             // The shell's own stylesheet is inline and never holds this token, so this replace
             // leaves the text unchanged. Only the initial-batch token below affects the output.
@@ -1809,11 +1811,10 @@ html,body
                 string password = fileItem.Password;
                 FileInfo fi = new FileInfo(path);
                 _currentPreviewPath = Path.GetFullPath(path);
-                string ext = Path.GetExtension(path);
+                string ext = Path.GetExtension(path).ToLowerInvariant();
                 PreviewPlaceholder.Visibility = Visibility.Collapsed;
 
-                // The extension match is case-sensitive, so ".XPS" or ".OXPS" matches neither
-                // branch and no preview is loaded.
+                // The extension is lower-cased first, so ".XPS" and ".OXPS" load a preview too.
                 if (ext == ".oxps")
                 {
                     await LoadOxpsPreviewLazyAsync(path, token);

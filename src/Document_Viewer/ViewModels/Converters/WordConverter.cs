@@ -200,11 +200,8 @@ namespace Document_Viewer.ViewModels.Converters
                     {
 
                         case "PDF":
-                            // fileName already has its extension removed, so calling
-                            // GetFileNameWithoutExtension again also strips a second dot-part.
-                            // Example: "report.v2.docx" becomes "report".
                             ConvertWordToPdfOptimized(doc, outputFolder,
-                            Path.GetFileNameWithoutExtension(fileName), logger, m_ToolVersion, textToWrite, "pdf");
+                            fileName, logger, m_ToolVersion, textToWrite, "pdf");
                             break;
                         case "DOCX":
                             ConvertToWordFormat(doc, outputFolder,

@@ -1236,6 +1236,8 @@ namespace Document_Viewer.ViewModels.Converters
                     return Aspose.Words.SaveFormat.Text;
                 case "odt":
                     return Aspose.Words.SaveFormat.Odt;
+                case "svg":
+                    return Aspose.Words.SaveFormat.Svg;
                 default:
                     return Aspose.Words.SaveFormat.Docx; // Default to a known safe format for unrecognized extensions
             }
@@ -1663,7 +1665,7 @@ namespace Document_Viewer.ViewModels.Converters
         /// Unlike file names, folder suffixes have no space, as in "report", "report(1)",
         /// "report(2)". The folder is created before returning.
         /// </summary>
-        private static string GetDocumentOutputFolder(string outputFolder, string fileName)
+        internal static string GetDocumentOutputFolder(string outputFolder, string fileName)
         {
             string folder = Path.Combine(outputFolder, fileName);
             int counter = 0;
