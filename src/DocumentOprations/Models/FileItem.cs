@@ -1,4 +1,4 @@
-using System.ComponentModel;
+using DocumentOprations.ViewModels;
 
 namespace DocumentOprations.Models
 {
@@ -7,11 +7,9 @@ namespace DocumentOprations.Models
     /// state and the password that opens it, if any. Only IsSelected raises PropertyChanged,
     /// because it is the only property the screens change after the item is made.
     /// </summary>
-    public class FileItem : INotifyPropertyChanged
+    public class FileItem : ViewModelBase
     {
         private bool _isSelected;
-
-        public event PropertyChangedEventHandler? PropertyChanged;
 
         public string FilePath { get; set; } = string.Empty;
 
@@ -24,12 +22,7 @@ namespace DocumentOprations.Models
         public bool IsSelected
         {
             get => _isSelected;
-            set
-            {
-                if (_isSelected == value) return;
-                _isSelected = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsSelected)));
-            }
+            set => SetProperty(ref _isSelected, value);
         }
     }
 }

@@ -1,13 +1,11 @@
-using System.ComponentModel;
+using DocumentOprations.ViewModels;
 
 namespace Document_Viewer.Models
 {
     /// <summary>A file type the tool opens: its extension with the dot, a display name and a check state.</summary>
-    public class FileTypeItem : INotifyPropertyChanged
+    public class FileTypeItem : ViewModelBase
     {
         private bool _isSelected;
-
-        public event PropertyChangedEventHandler? PropertyChanged;
 
         public string Extension { get; set; } = string.Empty;
 
@@ -16,12 +14,7 @@ namespace Document_Viewer.Models
         public bool IsSelected
         {
             get => _isSelected;
-            set
-            {
-                if (_isSelected == value) return;
-                _isSelected = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsSelected)));
-            }
+            set => SetProperty(ref _isSelected, value);
         }
     }
 }

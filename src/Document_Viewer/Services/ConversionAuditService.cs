@@ -1,3 +1,4 @@
+using Document_Viewer.ViewModels.Converters;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -86,7 +87,7 @@ namespace Document_Viewer.Services
                 }
 
                 Directory.CreateDirectory(folder);
-                string path = UniquePath(folder, $"ConversionReport_{DateTime.Now:yyyyMMdd_HHmmss}");
+                string path = XPSConverter.GetUniqueOutputPath(folder, $"ConversionReport_{DateTime.Now:yyyyMMdd_HHmmss}", "csv");
 
                 // The byte-order mark lets spreadsheet programs read non-ASCII names correctly.
                 await File.WriteAllTextAsync(path, csv.ToString(), new UTF8Encoding(true));
@@ -97,17 +98,6 @@ namespace Document_Viewer.Services
                 _logger.WriteLog("Error in WriteReportAsync: " + ex.Message);
                 return string.Empty;
             }
-        }
-
-        /// <summary>Adds " (2)", " (3)", ... when two reports are written within the same second.</summary>
-        private static string UniquePath(string folder, string baseName)
-        {
-            string path = Path.Combine(folder, baseName + ".csv");
-            for (int i = 2; File.Exists(path); i++)
-            {
-                path = Path.Combine(folder, $"{baseName} ({i}).csv");
-            }
-            return path;
         }
 
         /// <summary>Quotes a field holding a comma, quote or line break, doubling its quotes.</summary>

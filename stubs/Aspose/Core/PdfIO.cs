@@ -20,7 +20,7 @@ namespace Aspose.Core
                 foreach (var image in page.Images)
                 {
                     var box = new PdfRectangle(image.X, page.Height - image.Y - image.Height, image.X + image.Width, page.Height - image.Y);
-                    var data = IsJpeg(image.Data) || IsPng(image.Data) ? image.Data : ToPng(image.Data);
+                    var data = TextFormats.Picture(image.Data)?.Data;
                     if (data == null || box.Width <= 0 || box.Height <= 0)
                         continue;
                     if (IsJpeg(data))
@@ -88,13 +88,6 @@ namespace Aspose.Core
         internal static bool IsJpeg(byte[] data) => data.Length > 3 && data[0] == 0xFF && data[1] == 0xD8 && data[2] == 0xFF;
 
         private static uint Byte(double value) => (uint)Math.Clamp(Math.Round(value * 255), 0, 255);
-
-        /// <summary>Another kind of picture as PNG, or null when it cannot be read.</summary>
-        private static byte[] ToPng(byte[] data)
-        {
-            try { return PageRenderer.Encode(data, "png"); }
-            catch (Exception) { return null; }
-        }
 
         private static readonly ConcurrentDictionary<char, bool> Shown = new();
 

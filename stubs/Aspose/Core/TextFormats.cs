@@ -31,9 +31,9 @@ namespace Aspose.Core
         /// </summary>
         internal static (byte[] Data, string Ext, string Mime)? Picture(byte[] data)
         {
-            if (data.Length > 8 && data[0] == 0x89 && data[1] == 'P' && data[2] == 'N' && data[3] == 'G')
+            if (PdfIO.IsPng(data))
                 return (data, "png", "image/png");
-            if (data.Length > 3 && data[0] == 0xFF && data[1] == 0xD8)
+            if (PdfIO.IsJpeg(data))
                 return (data, "jpeg", "image/jpeg");
             try { return data.Length == 0 ? null : (PageRenderer.Encode(data, "png"), "png", "image/png"); }
             catch (Exception) { return null; }
