@@ -1362,7 +1362,12 @@ namespace Document_Viewer.ViewModels
                                     // started, and fmt is never null here, so the null-forgiving
                                     // operators rest on those checks.
                                     bool ok = ConvertSingle(file.FilePath, ext, fmt!, this.OutputFolder!, file.Password, fileSize, token);
+                                    // The converters log a stop and return, so a stop during this
+                                    // file is raised here for the Cancelled branch below.
+                                    token.ThrowIfCancellationRequested();
                                     bool outputExists = false;
+                                    // PDF (OCR) writes a .pdf file.
+                                    string outExt = fmt == "PDF (OCR)" ? "pdf" : fmt;
                                     if (ok)
                                     {
                                         // Check ALL formats (JPG/PNG/BMP/GIF/TIFF/SVG) in subfolders
@@ -1381,7 +1386,7 @@ namespace Document_Viewer.ViewModels
                                             // extension anywhere under the output folder counts as
                                             // output.
                                             outputExists = Directory
-                                                .EnumerateFiles(this.OutputFolder, $"*.{fmt}",
+                                                .EnumerateFiles(this.OutputFolder, $"*.{outExt}",
                                                     SearchOption.AllDirectories)
                                                 .Any();
                                         }
@@ -1389,7 +1394,7 @@ namespace Document_Viewer.ViewModels
                                         {
                                             // For non-images: root-only match
                                             outputExists = Directory
-                                               .EnumerateFiles(this.OutputFolder, $"*.{fmt}",
+                                               .EnumerateFiles(this.OutputFolder, $"*.{outExt}",
                                                    SearchOption.TopDirectoryOnly)
                                                .Any(f => Path.GetFileNameWithoutExtension(f)
                                                    .Equals(baseName, StringComparison.OrdinalIgnoreCase));
@@ -1413,7 +1418,7 @@ namespace Document_Viewer.ViewModels
                                         // for example with image output in a subfolder, the row
                                         // falls back to the output folder path.
                                         var outputFile = Directory.EnumerateFiles(this.OutputFolder)
-                                        .FirstOrDefault(f => Path.GetExtension(f).Equals($".{fmt}", StringComparison.OrdinalIgnoreCase) && (Path.GetFileNameWithoutExtension(f).Equals(Path.GetFileNameWithoutExtension(file.FilePath), StringComparison.OrdinalIgnoreCase) || Path.GetFileNameWithoutExtension(f).
+                                        .FirstOrDefault(f => Path.GetExtension(f).Equals($".{outExt}", StringComparison.OrdinalIgnoreCase) && (Path.GetFileNameWithoutExtension(f).Equals(Path.GetFileNameWithoutExtension(file.FilePath), StringComparison.OrdinalIgnoreCase) || Path.GetFileNameWithoutExtension(f).
                                                               StartsWith(Path.GetFileNameWithoutExtension(file.FilePath), StringComparison.OrdinalIgnoreCase)));
 
                                         auditService.AddEntry(file.FileName, file.FilePath, this.OutputFolder, fmt, true, "Conversion completed successfully.");
