@@ -37,13 +37,7 @@ namespace LicenseApi
     /// <summary>Asks the licence server about this tool; the stand-in server refuses every request.</summary>
     public class LicenseController
     {
-        public LicenseController(int toolIndex, string toolName)
-        {
-            ToolIndex = toolIndex;
-            ToolName = toolName;
-        }
-
-        public int ToolIndex { get; }
+        public LicenseController(int toolIndex, string toolName) => ToolName = toolName;
 
         public string ToolName { get; }
 

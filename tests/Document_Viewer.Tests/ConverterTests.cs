@@ -12,7 +12,7 @@ namespace Document_Viewer.Tests
     {
         private static readonly LogGenerator Logger = new("ConverterTests");
 
-        /// <summary>Converts a fresh two-page XPS (or OpenXPS) document and returns the output folder.</summary>
+        /// <summary>Converts a fresh three-page XPS (or OpenXPS) document and returns the output folder.</summary>
         private static string ConvertXps(bool openXps, ToolVersion version, params string[] formats)
         {
             string folder = TestDocuments.NewFolder();
@@ -30,15 +30,18 @@ namespace Document_Viewer.Tests
             string output = ConvertXps(openXps, ToolVersion.Free, "PDF", "PDF (OCR)", "DOCX", "DOC", "ODT", "RTF", "TXT");
 
             var pages = OutputReader.PdfPages(Path.Combine(output, "sample.pdf"));
-            Assert.Equal(2, pages.Count);
+            Assert.Equal(3, pages.Count);
             Assert.Contains("Hello XPS", pages[0]);
             Assert.Contains("Moved line", pages[0]);
             Assert.Contains("Page two text", pages[1]);
-            Assert.Contains("Page two text", string.Join(" ", OutputReader.PdfPages(OutputReader.Single(output, "sample (1).pdf"))));
+            // The OCR output keeps the picture-only page.
+            var ocrPages = OutputReader.PdfPages(OutputReader.Single(output, "sample (1).pdf"));
+            Assert.Equal(3, ocrPages.Count);
+            Assert.Contains("Page two text", ocrPages[1]);
 
             Assert.Contains("Hello XPS", OutputReader.DocxText(Path.Combine(output, "sample.docx")));
             using (var docx = WordprocessingDocument.Open(Path.Combine(output, "sample.docx"), false))
-                Assert.Single(docx.MainDocumentPart!.ImageParts);
+                Assert.Equal(2, docx.MainDocumentPart!.ImageParts.Count()); // the PNG and the TIFF
 
             string doc = File.ReadAllText(Path.Combine(output, "sample.doc"));
             Assert.StartsWith("{\\rtf1", doc);
@@ -61,7 +64,7 @@ namespace Document_Viewer.Tests
             using (var stream = File.OpenRead(Path.Combine(output, "sample.xls")))
             {
                 var workbook = new HSSFWorkbook(stream);
-                Assert.Equal(2, workbook.NumberOfSheets);
+                Assert.Equal(3, workbook.NumberOfSheets);
                 Assert.Contains("Page two text", workbook.GetSheetAt(1).GetRow(0).GetCell(0).StringCellValue);
             }
             Assert.Contains("Moved line", OutputReader.Entry(Path.Combine(output, "sample.ods"), "content.xml"));
@@ -118,7 +121,7 @@ namespace Document_Viewer.Tests
 
             Assert.All(OutputReader.PdfPages(Path.Combine(demo, "sample.pdf")), page => Assert.Contains(toolName, page));
             using (var docx = WordprocessingDocument.Open(Path.Combine(demo, "sample.docx"), false))
-                Assert.Equal(3, docx.MainDocumentPart!.Document!.Descendants<DocumentFormat.OpenXml.Wordprocessing.Drawing>().Count()); // the picture and a mark on each page
+                Assert.Equal(5, docx.MainDocumentPart!.Document!.Descendants<DocumentFormat.OpenXml.Wordprocessing.Drawing>().Count()); // the two pictures and a mark on each page
             Assert.Contains(toolName, OutputReader.PptxText(Path.Combine(demo, "sample.pptx")));
 
             using var marked = SKBitmap.Decode(Path.Combine(demo, "sample", "sample_1.png"));
@@ -164,8 +167,8 @@ namespace Document_Viewer.Tests
             string text = File.ReadAllText(Path.Combine(output, "sample.txt"));
             Assert.Contains("Hello XPS", text);
             Assert.Contains("Page two text", text);
-            var picture = OutputReader.Image(OutputReader.Single(output, "*.jpg"));
-            Assert.Equal((40, 30, SKEncodedImageFormat.Jpeg), picture);
+            var pictures = Directory.GetFiles(output, "*.jpg", SearchOption.AllDirectories).Select(OutputReader.Image);
+            Assert.Equal(new[] { (20, 10, SKEncodedImageFormat.Jpeg), (40, 30, SKEncodedImageFormat.Jpeg) }, pictures.Order());
         }
 
         [Fact]
@@ -181,7 +184,7 @@ namespace Document_Viewer.Tests
                 PageNumbers = new[] { 2 }
             });
 
-            Assert.Equal(2, document.TotalPageCount);
+            Assert.Equal(3, document.TotalPageCount);
             var png = Assert.Single(Assert.Single(pages));
             using var bitmap = SKBitmap.Decode(png);
             Assert.Equal((935, 1210), (bitmap.Width, bitmap.Height));

@@ -2,6 +2,8 @@ using System.IO.Compression;
 using System.Text;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 using SkiaSharp;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 
@@ -30,9 +32,9 @@ namespace Document_Viewer.Tests
         }
 
         /// <summary>
-        /// A package of two Letter pages (816 x 1056 in 1/96 inch): page 1 holds "Hello XPS", a run under
-        /// a translated canvas and one PNG picture; page 2 holds "Page two text". With
-        /// <paramref name="withText"/> false the runs are left out.
+        /// A package of three Letter pages (816 x 1056 in 1/96 inch): page 1 holds "Hello XPS", a run under
+        /// a translated canvas and one PNG picture; page 2 holds "Page two text"; page 3 holds only a 20 x 10
+        /// TIFF picture. With <paramref name="withText"/> false the runs are left out.
         /// </summary>
         public static string Xps(string folder, string name, bool openXps = false, bool withText = true)
         {
@@ -52,14 +54,14 @@ namespace Document_Viewer.Tests
                 $"<Default Extension=\"fdseq\" ContentType=\"application/vnd.{kind}-fixeddocumentsequence+xml\"/>" +
                 $"<Default Extension=\"fdoc\" ContentType=\"application/vnd.{kind}-fixeddocument+xml\"/>" +
                 $"<Default Extension=\"fpage\" ContentType=\"application/vnd.{kind}-fixedpage+xml\"/>" +
-                "<Default Extension=\"png\" ContentType=\"image/png\"/></Types>");
+                "<Default Extension=\"png\" ContentType=\"image/png\"/><Default Extension=\"tif\" ContentType=\"image/tiff\"/></Types>");
             Add("_rels/.rels",
                 "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" +
                 $"<Relationship Id=\"R0\" Type=\"{ns}/fixedrepresentation\" Target=\"/FixedDocumentSequence.fdseq\"/></Relationships>");
             Add("FixedDocumentSequence.fdseq",
                 $"<FixedDocumentSequence xmlns=\"{ns}\"><DocumentReference Source=\"/Documents/1/FixedDocument.fdoc\"/></FixedDocumentSequence>");
             Add("Documents/1/FixedDocument.fdoc",
-                $"<FixedDocument xmlns=\"{ns}\"><PageContent Source=\"Pages/1.fpage\"/><PageContent Source=\"Pages/2.fpage\"/></FixedDocument>");
+                $"<FixedDocument xmlns=\"{ns}\"><PageContent Source=\"Pages/1.fpage\"/><PageContent Source=\"Pages/2.fpage\"/><PageContent Source=\"Pages/3.fpage\"/></FixedDocument>");
             string Glyphs(string text, int x, int y) => withText
                 ? $"<Glyphs Fill=\"#FF000000\" FontUri=\"/Resources/font.ttf\" FontRenderingEmSize=\"16\" OriginX=\"{x}\" OriginY=\"{y}\" UnicodeString=\"{text}\"/>"
                 : "";
@@ -72,8 +74,19 @@ namespace Document_Viewer.Tests
                 "Viewport=\"96,300,160,120\" ViewportUnits=\"Absolute\"/></Path.Fill></Path></FixedPage>");
             Add("Documents/1/Pages/2.fpage",
                 $"<FixedPage xmlns=\"{ns}\" Width=\"816\" Height=\"1056\" xml:lang=\"en-US\">{Glyphs("Page two text", 96, 96)}</FixedPage>");
+            Add("Documents/1/Pages/3.fpage",
+                $"<FixedPage xmlns=\"{ns}\" Width=\"816\" Height=\"1056\" xml:lang=\"en-US\"><Path Data=\"M 96,96 L 256,96 256,176 96,176 Z\"><Path.Fill>" +
+                "<ImageBrush ImageSource=\"/Resources/logo.tif\" Viewbox=\"0,0,20,10\" ViewboxUnits=\"Absolute\" " +
+                "Viewport=\"96,96,160,80\" ViewportUnits=\"Absolute\"/></Path.Fill></Path></FixedPage>");
             using (var picture = zip.CreateEntry("Resources/picture.png").Open())
                 picture.Write(Png());
+            using (var image = new Image<Rgba32>(20, 10, new Rgba32(0, 0, 255)))
+            using (var tiff = new MemoryStream())
+            {
+                image.SaveAsTiff(tiff);
+                using var logo = zip.CreateEntry("Resources/logo.tif").Open();
+                tiff.WriteTo(logo);
+            }
             return path;
         }
 

@@ -13,7 +13,6 @@ namespace Aspose.Cells
     /// <summary>How a workbook holds its cells; the stand-in holds them one way only.</summary>
     public enum MemorySetting
     {
-        Normal,
         MemoryPreference,
     }
 
@@ -37,9 +36,9 @@ namespace Aspose.Cells
     /// <summary>Options for loading a workbook; they are stored only.</summary>
     public class LoadOptions
     {
-        public LoadOptions(LoadFormat loadFormat) => LoadFormat = loadFormat;
-
-        public LoadFormat LoadFormat { get; }
+        public LoadOptions(LoadFormat loadFormat)
+        {
+        }
 
         public MemorySetting MemorySetting { get; set; }
     }

@@ -6,13 +6,7 @@ namespace Aspose.Core
         /// <summary>The pages of a PDF file or an XPS/OpenXPS package, told apart by their first bytes.</summary>
         public static List<PageContent> Load(Stream input)
         {
-            var stream = input;
-            if (!stream.CanSeek)
-            {
-                stream = new MemoryStream();
-                input.CopyTo(stream);
-                stream.Position = 0;
-            }
+            var stream = Seekable(input);
             var start = stream.Position;
             var head = new byte[4];
             var count = stream.ReadAtLeast(head, head.Length, throwOnEndOfStream: false);
@@ -22,6 +16,17 @@ namespace Aspose.Core
             if (count >= 2 && head[0] == 'P' && head[1] == 'K')
                 return XpsReader.Read(stream);
             throw new InvalidDataException("The document is neither a PDF file nor an XPS package.");
+        }
+
+        /// <summary>The stream itself when it can seek, else a copy of it in memory from its start.</summary>
+        internal static Stream Seekable(Stream input)
+        {
+            if (input.CanSeek)
+                return input;
+            var memory = new MemoryStream();
+            input.CopyTo(memory);
+            memory.Position = 0;
+            return memory;
         }
     }
 }

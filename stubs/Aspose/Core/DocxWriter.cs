@@ -45,7 +45,7 @@ namespace Aspose.Core
                     var page = pages[n];
                     var paragraphs = page.LineRuns().Select(line => new Paragraph(new Run(
                         new RunProperties(new FontSize { Val = Math.Max(2, (int)Math.Round(line[0].Size * 2)).ToString() }),
-                        new Text(TextFormats.Clean(string.Join(" ", line.Select(t => t.Text)))) { Space = SpaceProcessingModeValues.Preserve }))).ToList();
+                        new Text(SheetIO.CleanXml(string.Join(" ", line.Select(t => t.Text)))) { Space = SpaceProcessingModeValues.Preserve }))).ToList();
                     if (paragraphs.Count == 0) paragraphs.Add(new Paragraph());
                     foreach (var image in page.Images)
                         if (TextFormats.Picture(image.Data) is { } pic)

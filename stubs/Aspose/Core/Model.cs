@@ -32,7 +32,7 @@ namespace Aspose.Core
         public double Width;
         public double Height;
 
-        /// <summary>The encoded picture (PNG or JPEG, as it was found).</summary>
+        /// <summary>The encoded picture, PNG or JPEG.</summary>
         public byte[] Data = Array.Empty<byte>();
     }
 

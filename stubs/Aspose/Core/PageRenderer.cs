@@ -83,6 +83,13 @@ namespace Aspose.Core
             return (info.Width, info.Height);
         }
 
+        /// <summary>The text's width at size 1 in the typeface pages are drawn with.</summary>
+        public static double WidthPerPoint(string text)
+        {
+            using var paint = new SKPaint { Typeface = SKTypeface.Default, TextSize = 100 };
+            return paint.MeasureText(text) / 100;
+        }
+
         /// <summary>The format's plain name: png, jpg, bmp, gif or tiff.</summary>
         private static string Normalize(string format)
         {

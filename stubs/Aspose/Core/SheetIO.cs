@@ -58,15 +58,8 @@ namespace Aspose.Core
         /// <summary>Reads the sheets of an xlsx-family package: texts of shared strings, inline strings and numbers.</summary>
         public static List<Sheet> Read(Stream input)
         {
-            var seekable = input;
-            if (!input.CanSeek)
-            {
-                seekable = new MemoryStream();
-                input.CopyTo(seekable);
-                seekable.Position = 0;
-            }
             var result = new List<Sheet>();
-            using var doc = SpreadsheetDocument.Open(seekable, false);
+            using var doc = SpreadsheetDocument.Open(ContentLoader.Seekable(input), false);
             var wbPart = doc.WorkbookPart ?? throw new InvalidDataException("The package holds no workbook.");
             var shared = wbPart.SharedStringTablePart?.SharedStringTable?.Elements<X.SharedStringItem>().Select(ItemText).ToList() ?? new List<string>();
             foreach (var entry in wbPart.Workbook?.Sheets?.Elements<X.Sheet>() ?? Enumerable.Empty<X.Sheet>())

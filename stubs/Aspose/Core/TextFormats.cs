@@ -39,12 +39,8 @@ namespace Aspose.Core
             catch (Exception) { return null; }
         }
 
-        /// <summary>The text without the control characters that XML cannot hold.</summary>
-        internal static string Clean(string text) =>
-            new string(text.Where(c => c >= ' ' || c == '\t').Select(c => c == '\t' ? ' ' : c).ToArray());
-
         /// <summary>Escaped for XML and HTML text and attribute values.</summary>
-        static string Esc(string text) => Clean(text).Replace("&", "&amp;").Replace("<", "&lt;")
+        static string Esc(string text) => SheetIO.CleanXml(text).Replace("&", "&amp;").Replace("<", "&lt;")
             .Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&#39;");
 
         /// <summary>A number as XML, CSS and RTF want it: invariant, at most two decimals.</summary>
@@ -99,7 +95,7 @@ namespace Aspose.Core
         static string RtfEscape(string text)
         {
             var sb = new StringBuilder();
-            foreach (var c in Clean(text))
+            foreach (var c in SheetIO.CleanXml(text))
             {
                 if (c == '\\' || c == '{' || c == '}') sb.Append('\\').Append(c);
                 else if (c < 128) sb.Append(c);

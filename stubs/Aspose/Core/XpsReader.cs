@@ -90,8 +90,9 @@ namespace Aspose.Core
                             source = source.Split(' ', StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(1) ?? "";
                         if (!parts.TryGetValue(Resolve(pagePart, source), out var entry))
                             break;
-                        var data = Bytes(entry);
-                        if (!PdfIO.IsPng(data) && !PdfIO.IsJpeg(data))
+                        // TIFF and other kinds are turned into PNG; a picture that cannot be read is left out.
+                        var data = TextFormats.Picture(Bytes(entry))?.Data;
+                        if (data == null)
                             break;
                         var v = Numbers(Attr(brush, "Viewport"));
                         if (v.Length < 4)

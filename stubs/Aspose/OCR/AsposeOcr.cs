@@ -1,6 +1,6 @@
 // Part of the stand-in for Aspose.OCR, which cannot be had here. It reads no pixels: the text of
-// each page comes from the PDF's own text layer, and a page whose layer is empty gives no result.
-// The results are saved as a searchable PDF holding those pages' text runs and pictures.
+// each page comes from the PDF's own text layer, and a document whose whole layer is empty gives no
+// result. The results are saved as a searchable PDF holding the pages' text runs and pictures.
 using Aspose.Core;
 
 namespace Aspose.OCR
@@ -48,28 +48,23 @@ namespace Aspose.OCR
     /// <summary>The text found on one page.</summary>
     public sealed class RecognitionResult
     {
-        internal RecognitionResult(PageContent page)
-        {
-            Page = page;
-            RecognitionText = page.Text;
-        }
-
-        /// <summary>The page's lines joined by line feeds.</summary>
-        public string RecognitionText { get; }
+        internal RecognitionResult(PageContent page) => Page = page;
 
         internal PageContent Page { get; }
     }
 
     public sealed class AsposeOcr : IDisposable
     {
-        /// <summary>A result for each page of each input PDF whose text layer holds text, in order.</summary>
+        /// <summary>A result for each page, in order, of each input PDF whose text layer holds any text.</summary>
         public List<RecognitionResult> Recognize(OcrInput input, RecognitionSettings settings)
         {
             var results = new List<RecognitionResult>();
             foreach (string path in input.Paths)
             {
                 using var stream = File.OpenRead(path);
-                results.AddRange(PdfIO.Read(stream).Where(p => !string.IsNullOrWhiteSpace(p.Text)).Select(p => new RecognitionResult(p)));
+                var pages = PdfIO.Read(stream);
+                if (pages.Any(p => !string.IsNullOrWhiteSpace(p.Text)))
+                    results.AddRange(pages.Select(p => new RecognitionResult(p)));
             }
             return results;
         }

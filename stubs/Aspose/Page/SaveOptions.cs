@@ -5,7 +5,6 @@ namespace Aspose.Page.XPS.Presentation.Pdf
 {
     public enum PdfTextCompression
     {
-        None,
         Flate
     }
 
@@ -20,7 +19,7 @@ namespace Aspose.Page.XPS.Presentation.Pdf
         public int[] PageNumbers { get; set; }
 
         public int BatchSize { get; set; }
-        public int JpegQualityLevel { get; set; } = 100;
+        public int JpegQualityLevel { get; set; }
         public string[] AdditionalFontsFolders { get; set; }
         public PdfTextCompression TextCompression { get; set; }
         public PdfImageCompression ImageCompression { get; set; }

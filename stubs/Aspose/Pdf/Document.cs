@@ -20,7 +20,6 @@ namespace Aspose.Pdf
     /// <summary>The formats <see cref="Document.Save(string, SaveFormat)"/> writes.</summary>
     public enum SaveFormat
     {
-        Pdf,
         Epub
     }
 
@@ -84,14 +83,9 @@ namespace Aspose.Pdf
             }
         }
 
-        /// <summary>Writes the document as PDF or EPUB.</summary>
-        public void Save(string path, SaveFormat format)
-        {
-            if (format == SaveFormat.Pdf)
-                Save(path);
-            else
-                WriteFile(path, output => TextFormats.Write(Pages.Contents, output, "epub"));
-        }
+        /// <summary>Writes the document as EPUB.</summary>
+        public void Save(string path, SaveFormat format) =>
+            WriteFile(path, output => TextFormats.Write(Pages.Contents, output, "epub"));
 
         /// <summary>Releases cached resources; the stand-in caches none.</summary>
         public void FreeMemory()

@@ -2,7 +2,6 @@
 // pictures on them, and text stamps drawn across them.
 using System.Collections;
 using Aspose.Core;
-using SkiaSharp;
 
 namespace Aspose.Pdf
 {
@@ -90,8 +89,7 @@ namespace Aspose.Pdf
         /// <summary>The run that draws this stamp on the page.</summary>
         internal TextItem Place(PageContent page)
         {
-            using var paint = new SKPaint { Typeface = SKTypeface.Default, TextSize = 100 };
-            double widthPerPoint = Math.Max(paint.MeasureText(text) / 100, 0.5);
+            double widthPerPoint = Math.Max(PageRenderer.WidthPerPoint(text), 0.5);
             double size = Math.Min(page.Width * 2 / 3 / widthPerPoint, page.Height / 3);
             return new TextItem
             {

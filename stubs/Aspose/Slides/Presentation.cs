@@ -203,9 +203,7 @@ namespace Aspose.Slides
         {
             try
             {
-                var data = Convert.FromBase64String(WebUtility.HtmlDecode(base64).Trim());
-                bool png = data.Length > 8 && data[0] == 0x89 && data[1] == 'P', jpeg = data.Length > 3 && data[0] == 0xFF && data[1] == 0xD8;
-                return png || jpeg ? data : PageRenderer.Encode(data, "png");
+                return TextFormats.Picture(Convert.FromBase64String(WebUtility.HtmlDecode(base64).Trim()))?.Data;
             }
             catch (FormatException)
             {

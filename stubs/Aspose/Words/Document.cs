@@ -117,15 +117,9 @@ namespace Aspose.Words
 
     public sealed class WarningInfo
     {
-        internal WarningInfo(WarningType warningType, string description)
-        {
-            WarningType = warningType;
-            Description = description;
-        }
+        internal WarningInfo(WarningType warningType) => WarningType = warningType;
 
         public WarningType WarningType { get; }
-
-        public string Description { get; }
     }
 }
 
@@ -177,7 +171,7 @@ namespace Aspose.Words.Fonts
         {
         }
 
-        public string DefaultFontName { get; set; } = "Times New Roman";
+        public string DefaultFontName { get; set; }
     }
 
     public sealed class FontInfoSubstitutionRule : FontSubstitutionRule

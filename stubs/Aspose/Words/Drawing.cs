@@ -7,8 +7,8 @@ namespace Aspose.Words.Drawing
 {
     public enum ShapeType
     {
-        Image = 75,
-        TextPlainText = 136
+        Image,
+        TextPlainText
     }
 
     /// <summary>What a floating shape's horizontal place is measured from.</summary>
@@ -52,10 +52,7 @@ namespace Aspose.Words.Drawing
     {
         None,
         Inline,
-        TopBottom,
-        Square,
-        Tight,
-        Through
+        Square
     }
 
     public sealed class Shape : Node
@@ -102,7 +99,7 @@ namespace Aspose.Words.Drawing
         public int ZOrder { get; set; }
 
         /// <summary>Stored only: the stand-in has no tables.</summary>
-        public bool IsLayoutInCell { get; set; } = true;
+        public bool IsLayoutInCell { get; set; }
 
         /// <summary>Stored only: the size given is the size drawn.</summary>
         public bool AspectRatioLocked { get; set; }

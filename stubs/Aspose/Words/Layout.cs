@@ -3,7 +3,6 @@
 // pages each node lies.
 using Aspose.Core;
 using Aspose.Words.Drawing;
-using SkiaSharp;
 
 namespace Aspose.Words.Layout
 {
@@ -261,23 +260,6 @@ namespace Aspose.Words
         }
 
         /// <summary>
-        /// The text's width at size 1 in the typeface the page renderer draws with, so that WordArt is
-        /// centred and fitted as drawn; half a point a character when that typeface cannot be had.
-        /// </summary>
-        private static double WidthPerPoint(string text)
-        {
-            try
-            {
-                using var paint = new SKPaint { Typeface = SKTypeface.Default, TextSize = 100 };
-                return Math.Max(paint.MeasureText(text), 1) / 100;
-            }
-            catch (Exception)
-            {
-                return 0.5 * text.Length;
-            }
-        }
-
-        /// <summary>
         /// Draws a shape in its box: a picture fills it; WordArt text is centred in it, turned by the
         /// shape's rotation, and sized to the box's width (no more than its height) when it fits the shape.
         /// </summary>
@@ -288,7 +270,7 @@ namespace Aspose.Words
                 var text = shape.TextPath.Text ?? "";
                 if (string.IsNullOrWhiteSpace(text))
                     return;
-                double perPoint = WidthPerPoint(text);
+                double perPoint = Math.Max(PageRenderer.WidthPerPoint(text), 0.01);
                 double size = shape.TextPath.FitShape && shape.Width > 0
                     ? Math.Min(shape.Width / perPoint, shape.Height > 0 ? shape.Height : double.MaxValue)
                     : shape.TextPath.Size;

@@ -141,7 +141,7 @@ namespace Aspose.Words
 
         public override NodeType NodeType => NodeType.Section;
 
-        public PageSetup PageSetup { get; private set; } = new();
+        public PageSetup PageSetup { get; internal set; } = new();
 
         public Body Body => Children.OfType<Body>().FirstOrDefault();
 
@@ -213,9 +213,7 @@ namespace Aspose.Words
 
     public enum ImportFormatMode
     {
-        UseDestinationStyles,
-        KeepSourceFormatting,
-        KeepDifferentStyles
+        KeepSourceFormatting
     }
 
     /// <summary>Copies nodes into a target document (the stand-in keeps no styles, so every mode copies alike).</summary>

@@ -54,7 +54,7 @@ namespace Aspose.Words
             void NewSection()
             {
                 section = doc.AddSection();
-                CopySetup(defaults, section.PageSetup);
+                section.PageSetup = defaults.Copy();
                 paragraph = section.Body.AppendChild(new Paragraph(doc));
             }
 
@@ -180,16 +180,6 @@ namespace Aspose.Words
             }
             foreach (var s in doc.Sections)
                 DropEmptyLast(s);
-        }
-
-        private static void CopySetup(PageSetup from, PageSetup to)
-        {
-            to.PageWidth = from.PageWidth;
-            to.PageHeight = from.PageHeight;
-            to.LeftMargin = from.LeftMargin;
-            to.RightMargin = from.RightMargin;
-            to.TopMargin = from.TopMargin;
-            to.BottomMargin = from.BottomMargin;
         }
 
         /// <summary>Drops the empty paragraph a closing \par leaves, unless it is the section's only one.</summary>

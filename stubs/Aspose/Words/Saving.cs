@@ -11,7 +11,6 @@ namespace Aspose.Words
 {
     public enum SaveFormat
     {
-        Unknown,
         Doc,
         Dot,
         Docx,
@@ -127,15 +126,12 @@ namespace Aspose.Words.Saving
 
     public enum ExportHeadersFootersMode
     {
-        None,
-        PerSection
+        None
     }
 
     public enum ExportListLabels
     {
-        Auto,
-        AsInlineText,
-        ByHtmlTags
+        AsInlineText
     }
 
     /// <summary>Flowing HTML; pictures are always written into the page itself.</summary>
@@ -148,7 +144,7 @@ namespace Aspose.Words.Saving
 
         public bool ExportImagesAsBase64 { get; set; }
 
-        public ExportHeadersFootersMode ExportHeadersFootersMode { get; set; } = ExportHeadersFootersMode.PerSection;
+        public ExportHeadersFootersMode ExportHeadersFootersMode { get; set; }
 
         public ExportListLabels ExportListLabels { get; set; }
     }
