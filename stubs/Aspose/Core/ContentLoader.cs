@@ -19,14 +19,14 @@ namespace Aspose.Core
         }
 
         /// <summary>The stream itself when it can seek, else a copy of it in memory from its start.</summary>
-        internal static Stream Seekable(Stream input)
+        internal static Stream Seekable(Stream input) => input.CanSeek ? input : new MemoryStream(Bytes(input));
+
+        /// <summary>The bytes from the stream's position to its end.</summary>
+        internal static byte[] Bytes(Stream input)
         {
-            if (input.CanSeek)
-                return input;
             var memory = new MemoryStream();
             input.CopyTo(memory);
-            memory.Position = 0;
-            return memory;
+            return memory.ToArray();
         }
     }
 }

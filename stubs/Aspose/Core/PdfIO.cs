@@ -46,9 +46,7 @@ namespace Aspose.Core
         /// <summary>Reads a PDF's pages: sizes, positioned words and embedded pictures.</summary>
         public static List<PageContent> Read(Stream input)
         {
-            var memory = new MemoryStream();
-            input.CopyTo(memory);
-            using var document = PdfDocument.Open(memory.ToArray());
+            using var document = PdfDocument.Open(ContentLoader.Bytes(input));
             var pages = new List<PageContent>();
             foreach (var page in document.GetPages())
             {

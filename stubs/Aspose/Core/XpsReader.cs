@@ -91,7 +91,9 @@ namespace Aspose.Core
                         if (!parts.TryGetValue(Resolve(pagePart, source), out var entry))
                             break;
                         // TIFF and other kinds are turned into PNG; a picture that cannot be read is left out.
-                        var data = TextFormats.Picture(Bytes(entry))?.Data;
+                        byte[] data;
+                        using (var stream = entry.Open())
+                            data = TextFormats.Picture(ContentLoader.Bytes(stream))?.Data;
                         if (data == null)
                             break;
                         var v = Numbers(Attr(brush, "Viewport"));
@@ -156,14 +158,6 @@ namespace Aspose.Core
                 throw new InvalidDataException($"The package has no part {part}.");
             using var stream = entry.Open();
             return XDocument.Load(stream);
-        }
-
-        private static byte[] Bytes(ZipArchiveEntry entry)
-        {
-            using var stream = entry.Open();
-            var memory = new MemoryStream();
-            stream.CopyTo(memory);
-            return memory.ToArray();
         }
 
         private static IEnumerable<XElement> Named(XDocument doc, string localName) =>

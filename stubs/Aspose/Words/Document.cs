@@ -1,6 +1,7 @@
 // Part of the stand-in for Aspose.Words, which cannot be had here: the document (loading a Word
 // package or RTF, page count, saving), load options, font settings and the warning callback types.
 using System.Text;
+using Aspose.Core;
 using Aspose.Words.Fonts;
 using Aspose.Words.Loading;
 using Aspose.Words.Saving;
@@ -88,10 +89,8 @@ namespace Aspose.Words
         /// <summary>Reads a Word package (docx, docm, dotx, dotm) or RTF, told apart by the first bytes.</summary>
         private void Load(Stream input, LoadOptions loadOptions)
         {
-            var data = new MemoryStream();
-            input.CopyTo(data);
-            var bytes = data.ToArray();
-            data.Position = 0;
+            var bytes = ContentLoader.Bytes(input);
+            var data = new MemoryStream(bytes);
             if (bytes.Length >= 2 && bytes[0] == 'P' && bytes[1] == 'K')
                 DocxReader.Read(this, data);
             else if (bytes.Length >= 5 && Encoding.ASCII.GetString(bytes, 0, 5) == @"{\rtf")

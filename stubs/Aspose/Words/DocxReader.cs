@@ -146,10 +146,8 @@ namespace Aspose.Words
             var shape = new Shape(doc, ShapeType.Image);
             try
             {
-                using var data = new MemoryStream();
-                using (var part = ((ImagePart)main.GetPartById(id)).GetStream())
-                    part.CopyTo(data);
-                shape.ImageData.SetImage(data.ToArray());
+                using var part = ((ImagePart)main.GetPartById(id)).GetStream();
+                shape.ImageData.SetImage(part);
             }
             catch (Exception)
             {

@@ -144,12 +144,7 @@ namespace Aspose.Words.Drawing
         public ImageSize ImageSize { get; private set; } = new(0, 0);
 
         /// <summary>Takes a picture from the stream; a shape with no size yet takes the picture's size at 96 dpi.</summary>
-        public void SetImage(Stream stream)
-        {
-            using var data = new MemoryStream();
-            stream.CopyTo(data);
-            SetImage(data.ToArray());
-        }
+        public void SetImage(Stream stream) => SetImage(ContentLoader.Bytes(stream));
 
         /// <summary>Takes an encoded picture; throws when the bytes are not a picture.</summary>
         internal void SetImage(byte[] data)
