@@ -102,8 +102,7 @@ namespace DocumentOprations.ViewModels
                     item.IsSelected = true;
                 }
 
-                // Handlers are attached only to the files present at construction; files added
-                // later through AddFiles or elsewhere raise no IsSelected notifications here.
+                // Files added later get the same handler in AddFiles.
                 foreach (var file in File)
                 {
                     file.PropertyChanged += FileItem_PropertyChanged;
@@ -266,6 +265,7 @@ namespace DocumentOprations.ViewModels
                         continue;
 
                     File.Add(item);
+                    item.PropertyChanged += FileItem_PropertyChanged;
 
                     // The session list is shared, so a file already in it from another screen is
                     // not added a second time.
@@ -501,9 +501,12 @@ namespace DocumentOprations.ViewModels
 
                 foreach (var item in selected)
                 {
+                    item.PropertyChanged -= FileItem_PropertyChanged;
                     File.Remove(item);
                     AppSessionState.SelectedFiles?.Remove(item);
                 }
+                UpdateIsAllSelectedState();
+                UpdateSelectedPaths();
             }
             catch (Exception ex)
             {
@@ -524,8 +527,12 @@ namespace DocumentOprations.ViewModels
 
                 if (result == MessageBoxResult.Yes)
                 {
+                    foreach (var item in File)
+                        item.PropertyChanged -= FileItem_PropertyChanged;
                     File.Clear();
                     AppSessionState.SelectedFiles.Clear();
+                    UpdateIsAllSelectedState();
+                    UpdateSelectedPaths();
                 }
             }
             catch (Exception ex)
