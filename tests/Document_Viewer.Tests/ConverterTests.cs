@@ -142,7 +142,7 @@ namespace Document_Viewer.Tests
             string input = TestDocuments.Docx(folder, "report.v2.docx");
             string output = Path.Combine(folder, "out");
 
-            WordConverter.Convert(input, new[] { "PDF", "DOCX", "TXT", "HTML", "PNG", "XLSX" }, output, ToolVersion.Free, Logger, "");
+            WordConverter.Convert(input, new[] { "PDF", "DOCX", "TXT", "HTML", "PNG", "XLSX", "XLT" }, output, ToolVersion.Free, Logger, "");
 
             var pages = OutputReader.PdfPages(Path.Combine(output, "report.v2.pdf"));
             Assert.Equal(2, pages.Count);
@@ -151,6 +151,9 @@ namespace Document_Viewer.Tests
             Assert.Contains("Third paragraph on page two", File.ReadAllText(Path.Combine(output, "report.v2.txt")));
             Assert.Contains("First paragraph", File.ReadAllText(Path.Combine(output, "report.v2.html")));
             Assert.Contains("Third paragraph on page two", OutputReader.XlsxText(Path.Combine(output, "report.v2.xlsx")));
+            // XLT is the binary Excel 97-2003 template.
+            using (var xlt = new HSSFWorkbook(File.OpenRead(Path.Combine(output, "report.v2.xlt"))))
+                Assert.Contains("Second paragraph", xlt.GetSheetAt(0).GetRow(1).GetCell(0).StringCellValue);
             // 200 dpi: a Letter page is 1700 x 2200 pixels.
             Assert.Equal((1700, 2200, SKEncodedImageFormat.Png), OutputReader.Image(Path.Combine(output, "report.v2", "report.v2_page_2.png")));
         }

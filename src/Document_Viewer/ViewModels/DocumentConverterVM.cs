@@ -148,6 +148,7 @@ namespace Document_Viewer.ViewModels
         {
             try
             {
+                _logger = new LogGenerator("DocumentConverter");
                 // Initialize License Controller
                 m_licenseController = new LicenseController(
                     ApplicationConfig.GetObject.GetToolObject().GetToolIndex(),
@@ -157,7 +158,6 @@ namespace Document_Viewer.ViewModels
                 // marshals the update onto the dispatcher.
                 LicenseStateNotifier.LicenseChanged += RefreshLicenseStatus;
                 this.m_ToolVersion = m_licenseController.GetLicenceStatus(15);
-                _logger = new LogGenerator("DocumentConverter");
                 SelectedFiles = files;
                 HookFileSelectionChanged();
 
@@ -876,7 +876,7 @@ namespace Document_Viewer.ViewModels
                     FileName = fileName ?? Path.GetFileName(path),
                     DestinationPath = path,
                     OutputPath = path,
-                    Status = "success",
+                    Status = Status,
                     ConvertedOn = DateTime.Now
                 });
             }
@@ -887,8 +887,8 @@ namespace Document_Viewer.ViewModels
         }
 
         /// <summary>
-        /// Returns false rather than throwing for any failure, including an unsupported pair. The
-        /// caller then records the file as failed unless an output file is found.
+        /// Returns false rather than throwing for any failure, including an unsupported pair; a stop
+        /// is thrown on. The caller then records the file as failed unless an output file is found.
         /// </summary>
         private bool ConvertSingle(string filePath, string ext, string format, string outputFolder,
                            string password, int fileSize,
@@ -925,7 +925,7 @@ namespace Document_Viewer.ViewModels
                 }
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.WriteLog($"Error converting file '{filePath}' to format '{format}': {ex.Message}");
                 return false;
@@ -1358,6 +1358,12 @@ namespace Document_Viewer.ViewModels
                                     // the converter. 1 byte becomes 1, 1,048,576 bytes becomes 1,
                                     // 1,048,577 bytes becomes 2, and an empty file becomes 0.
                                     fileSize = (int)Math.Ceiling((double)sizeInBytes / (1024 * 1024));
+                                    // PDF (OCR) writes a .pdf file.
+                                    string outExt = fmt == "PDF (OCR)" ? "pdf" : fmt;
+                                    // Files already there before this conversion are not its output.
+                                    var existingOutputs = Directory.Exists(this.OutputFolder)
+                                        ? Directory.EnumerateFiles(this.OutputFolder, $"*.{outExt}", SearchOption.AllDirectories).ToHashSet(StringComparer.OrdinalIgnoreCase)
+                                        : new HashSet<string>();
                                     // OutputFolder was checked for a value before the batch
                                     // started, and fmt is never null here, so the null-forgiving
                                     // operators rest on those checks.
@@ -1366,8 +1372,6 @@ namespace Document_Viewer.ViewModels
                                     // file is raised here for the Cancelled branch below.
                                     token.ThrowIfCancellationRequested();
                                     bool outputExists = false;
-                                    // PDF (OCR) writes a .pdf file.
-                                    string outExt = fmt == "PDF (OCR)" ? "pdf" : fmt;
                                     if (ok)
                                     {
                                         // Check ALL formats (JPG/PNG/BMP/GIF/TIFF/SVG) in subfolders
@@ -1382,22 +1386,23 @@ namespace Document_Viewer.ViewModels
                                         if (imageFormats.Contains(fmt))
                                         {
                                             // Image targets can land in subfolders under names
-                                            // that differ from the source, so any file with that
-                                            // extension anywhere under the output folder counts as
-                                            // output.
+                                            // that differ from the source, so any new file with
+                                            // that extension anywhere under the output folder
+                                            // counts as output.
                                             outputExists = Directory
                                                 .EnumerateFiles(this.OutputFolder, $"*.{outExt}",
                                                     SearchOption.AllDirectories)
-                                                .Any();
+                                                .Any(f => !existingOutputs.Contains(f));
                                         }
                                         else
                                         {
-                                            // For non-images: root-only match
+                                            // For non-images: a new root file of this name, or of
+                                            // this name with the " (n)" that keeps an older one
                                             outputExists = Directory
                                                .EnumerateFiles(this.OutputFolder, $"*.{outExt}",
                                                    SearchOption.TopDirectoryOnly)
-                                               .Any(f => Path.GetFileNameWithoutExtension(f)
-                                                   .Equals(baseName, StringComparison.OrdinalIgnoreCase));
+                                               .Any(f => !existingOutputs.Contains(f) && Path.GetFileNameWithoutExtension(f)
+                                                   .StartsWith(baseName, StringComparison.OrdinalIgnoreCase));
                                         }
                                     }
 
@@ -1413,12 +1418,12 @@ namespace Document_Viewer.ViewModels
                                             // files do not use up the demo allowance.
                                             DemoLimit.IncrementCount();
                                         }
-                                        // This looks for an exact base-name match or a name that
-                                        // starts with the source base name. When none is found,
+                                        // This looks for a new file with an exact base-name match
+                                        // or a name that starts with the source base name. When none is found,
                                         // for example with image output in a subfolder, the row
                                         // falls back to the output folder path.
                                         var outputFile = Directory.EnumerateFiles(this.OutputFolder)
-                                        .FirstOrDefault(f => Path.GetExtension(f).Equals($".{outExt}", StringComparison.OrdinalIgnoreCase) && (Path.GetFileNameWithoutExtension(f).Equals(Path.GetFileNameWithoutExtension(file.FilePath), StringComparison.OrdinalIgnoreCase) || Path.GetFileNameWithoutExtension(f).
+                                        .FirstOrDefault(f => !existingOutputs.Contains(f) && Path.GetExtension(f).Equals($".{outExt}", StringComparison.OrdinalIgnoreCase) && (Path.GetFileNameWithoutExtension(f).Equals(Path.GetFileNameWithoutExtension(file.FilePath), StringComparison.OrdinalIgnoreCase) || Path.GetFileNameWithoutExtension(f).
                                                               StartsWith(Path.GetFileNameWithoutExtension(file.FilePath), StringComparison.OrdinalIgnoreCase)));
 
                                         auditService.AddEntry(file.FileName, file.FilePath, this.OutputFolder, fmt, true, "Conversion completed successfully.");

@@ -68,9 +68,9 @@ namespace Document_Viewer.Views
         {
             try
             {
+                _logger = new LogGenerator("mainwindow");
                 InitializeComponent();
                 m_licenseController = new LicenseApi.LicenseController(ApplicationConfig.GetObject.GetToolObject().GetToolIndex(), ApplicationConfig.GetObject.GetToolObject().GetToolName());
-                _logger = new LogGenerator("mainwindow");
                 // An explicit list takes priority over the session's saved list. The chosen
                 // collection is then stored back, so later pages share the same instance.
                 Files = files ?? Document_Viewer.Models.AppSessionState.SelectedFiles
@@ -557,6 +557,8 @@ html, body {{
                     var uri = new Uri(key);
 
                     PackageStore.AddPackage(uri, package);
+                    _xpsPackage = package;
+                    _xpsPackageUri = uri;
 
                     _activeXpsDoc = new XpsDocument(
                         package,
@@ -594,10 +596,12 @@ html, body {{
             catch (OperationCanceledException)
             {
                 _logger.WriteLog("[XPS] Cancelled");
+                throw;
             }
             catch (Exception ex)
             {
                 _logger.WriteLog("[XPS] ERROR : " + ex);
+                throw;
             }
         }
         private async Task LoadOxpsPreviewLazyAsync(string path, CancellationToken token)
@@ -1140,13 +1144,12 @@ __INITIAL_BATCH__
                     return;
                 }
 
-                // CancellationToken.None is used, so a batch already in progress is not stopped
-                // when the preview changes. Its output depends on the folder and cursor state at
-                // the moment it runs.
+                // The preview's token is used, so a batch in progress stops when the preview
+                // changes instead of writing into the next preview's folder and cursor.
                 string html = await RenderNextOxpsPageBatchAsync(
                     _currentOxpsPath,
                     batchSize: 5,
-                    token: CancellationToken.None);
+                    token: _previewCts?.Token ?? CancellationToken.None);
 
                 if (string.IsNullOrEmpty(html))
                 {
@@ -1367,7 +1370,7 @@ html,body { margin:0; padding:0; background:#eef1f6; font-family:'Segoe UI', Ari
         {
             try
             {
-                string html = await RenderNextXpsPageBatchAsync(5, CancellationToken.None);
+                string html = await RenderNextXpsPageBatchAsync(5, _previewCts?.Token ?? CancellationToken.None);
 
                 if (string.IsNullOrEmpty(html))
                 {
@@ -1818,8 +1821,8 @@ html,body
                 if (ext == ".oxps")
                 {
                     await LoadOxpsPreviewLazyAsync(path, token);
-                    // The preview counter goes up only after a load finishes without throwing. An
-                    // OXPS load that fails rethrows, skips this line and is not counted.
+                    // The preview counter goes up only after a load finishes without throwing. A
+                    // load that fails rethrows, skips this line and is not counted.
                     if (m_ToolVersion == LicenseApi.ToolVersion.Limited)
                     {
                         Document_Viewer.Services.DemoLimit.IncrementPreviewCount();

@@ -1,6 +1,6 @@
 // Part of the stand-in for the Aspose document engines: the Aspose.Slides surface the program calls.
 // A presentation is its slide size and its slides, each a page of positioned text runs and pictures,
-// read from and saved as a pptx package.
+// read from and saved as a pptx package (PPT too, which no served package writes; PowerPoint opens both).
 using System.Collections;
 using System.Drawing;
 using System.Net;
@@ -14,6 +14,7 @@ namespace Aspose.Slides.Export
     public enum SaveFormat
     {
         Pptx,
+        Ppt,
     }
 }
 

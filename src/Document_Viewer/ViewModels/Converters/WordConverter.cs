@@ -370,8 +370,7 @@ namespace Document_Viewer.ViewModels.Converters
 
         /// <summary>
         /// Renders one image per page at 200 dpi into a unique sub-folder, with pages numbered from
-        /// 1 in the file names. Any failure stops the remaining pages silently, because the catch
-        /// is empty.
+        /// 1 in the file names. Any failure stops the remaining pages and reaches the caller.
         /// </summary>
         static void SaveAsImages(WordsXtra doc, string outputFolder, string fileName, SaveFormat format, string ext)
         {
@@ -402,6 +401,7 @@ namespace Document_Viewer.ViewModels.Converters
             }
             catch
             {
+                throw;
             }
         }
 
@@ -1064,13 +1064,12 @@ namespace Document_Viewer.ViewModels.Converters
                     AddWordWatermark(sourceDoc, watermarkText, logger);
                 }
 
-                // "xlt" is not in this list, so it falls through to the Word format switch and
-                // throws NotSupportedException.
                 bool useSpreadsheetPath =
                     normalizedExtension == "tsv" ||
                     normalizedExtension == "ods" ||
                     normalizedExtension == "csv" ||
                     normalizedExtension == "xls" ||
+                    normalizedExtension == "xlt" ||
                     normalizedExtension == "xlsx" ||
                     normalizedExtension == "xlsm" ||
                     normalizedExtension == "xlsb" ||
@@ -1318,6 +1317,7 @@ namespace Document_Viewer.ViewModels.Converters
                     return Aspose.Cells.SaveFormat.Csv;
 
                 case "xls":
+                case "xlt":
                     return Aspose.Cells.SaveFormat.Excel97To2003;
 
                 case "xlsx":

@@ -34,7 +34,7 @@ namespace Document_Viewer.ViewModels.Converters
         private const int ConvBatchSize = 1;
         /// <summary>
         /// Each requested format is converted independently, and failures are logged per format.
-        /// Cancellation is checked after each format finishes.
+        /// Cancellation is checked after each format finishes and reaches the caller.
         /// </summary>
         public static void Convert(string xpsPath, IEnumerable<string> targetFormats, string outputFolder
            ,LicenseApi.ToolVersion m_ToolVersion, LogGenerator logger,int fileSize, CancellationToken cancellationToken = default)
@@ -53,7 +53,7 @@ namespace Document_Viewer.ViewModels.Converters
                     ConvertSingle(xpsPath, f, outputFolder, logger, m_ToolVersion, fileSize , cancellationToken);
                     cancellationToken.ThrowIfCancellationRequested();
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     logger.WriteLog("XPS conversion failed " + f + ": " + ex.Message, 77, "Convert");
                 }
@@ -270,7 +270,7 @@ namespace Document_Viewer.ViewModels.Converters
 
         #region to Pdf Methods
 
-        // Convert one XPS page range → PDF part file
+        // Convert one XPS page range → PDF part file; a failure reaches the caller
         
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void ConvertBatch(string xpsPath, string partPath, int start, int end)
@@ -291,6 +291,7 @@ namespace Document_Viewer.ViewModels.Converters
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -416,7 +417,7 @@ namespace Document_Viewer.ViewModels.Converters
                         watermarkText,
                         needsOcr,
                         logger,
-                        cancellationToken: default);
+                        cancellationToken: ct);
                 else
                 {
                     ConvertLargeWithTempBatches(
@@ -1305,7 +1306,8 @@ namespace Document_Viewer.ViewModels.Converters
                 if (!File.Exists(outputFile) || new FileInfo(outputFile).Length == 0)
                     throw new Exception("Generated PowerPoint document is empty or missing.");
 
-                if (addWatermark)
+                // PPT is saved again through the presentation engine, which writes the legacy format.
+                if (addWatermark || ext == "ppt")
                 {
                     // The watermarked presentation is saved to a sibling file and moved over the
                     // original, because the original is open as the save source.
@@ -1313,8 +1315,9 @@ namespace Document_Viewer.ViewModels.Converters
 
                     using (Aspose.Slides.Presentation presentation = new Aspose.Slides.Presentation(outputFile))
                     {
-                        PresentationConverter.AddPresentationWatermark(presentation, watermarkText,logger);
-                        presentation.Save(tempOutput, Aspose.Slides.Export.SaveFormat.Pptx);
+                        if (addWatermark)
+                            PresentationConverter.AddPresentationWatermark(presentation, watermarkText,logger);
+                        presentation.Save(tempOutput, ext == "ppt" ? Aspose.Slides.Export.SaveFormat.Ppt : Aspose.Slides.Export.SaveFormat.Pptx);
                     }
 
                     File.Move(tempOutput, outputFile, true);
