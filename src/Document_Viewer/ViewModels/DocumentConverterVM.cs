@@ -1419,9 +1419,9 @@ namespace Document_Viewer.ViewModels
                                             DemoLimit.IncrementCount();
                                         }
                                         // This looks for a new file with an exact base-name match
-                                        // or a name that starts with the source base name. When none is found,
-                                        // for example with image output in a subfolder, the row
-                                        // falls back to the output folder path.
+                                        // or a name that starts with the source base name. When
+                                        // none is found, for example with image output in a
+                                        // subfolder, the row falls back to the output folder path.
                                         var outputFile = Directory.EnumerateFiles(this.OutputFolder)
                                         .FirstOrDefault(f => !existingOutputs.Contains(f) && Path.GetExtension(f).Equals($".{outExt}", StringComparison.OrdinalIgnoreCase) && (Path.GetFileNameWithoutExtension(f).Equals(Path.GetFileNameWithoutExtension(file.FilePath), StringComparison.OrdinalIgnoreCase) || Path.GetFileNameWithoutExtension(f).
                                                               StartsWith(Path.GetFileNameWithoutExtension(file.FilePath), StringComparison.OrdinalIgnoreCase)));
