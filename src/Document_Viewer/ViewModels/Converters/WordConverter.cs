@@ -25,7 +25,6 @@ using ShapeType = Aspose.Words.Drawing.ShapeType;
 using VerticalAlignment = Aspose.Words.Drawing.VerticalAlignment;
 using WarningInfo = Aspose.Words.WarningInfo;
 using WarningType = Aspose.Words.WarningType;
-using WordsXtra = Aspose.Words.Document;
 
 namespace Document_Viewer.ViewModels.Converters
 {
@@ -149,7 +148,7 @@ namespace Document_Viewer.ViewModels.Converters
             LogGenerator logger,
             string password)
         {
-            WordsXtra doc = null;
+            Document doc = null;
 
             try
             {
@@ -165,11 +164,11 @@ namespace Document_Viewer.ViewModels.Converters
                     // the document is opened without load options.
                     if (!string.IsNullOrWhiteSpace(password))
                     {
-                        doc = new WordsXtra(docPath, loadOptions);
+                        doc = new Document(docPath, loadOptions);
                     }
                     else
                     {
-                        doc = new WordsXtra(docPath);
+                        doc = new Document(docPath);
                     }
 
 
@@ -372,7 +371,7 @@ namespace Document_Viewer.ViewModels.Converters
         /// Renders one image per page at 200 dpi into a unique sub-folder, with pages numbered from
         /// 1 in the file names. Any failure stops the remaining pages and reaches the caller.
         /// </summary>
-        static void SaveAsImages(WordsXtra doc, string outputFolder, string fileName, SaveFormat format, string ext)
+        static void SaveAsImages(Document doc, string outputFolder, string fileName, SaveFormat format, string ext)
         {
             try
             {
@@ -411,7 +410,7 @@ namespace Document_Viewer.ViewModels.Converters
         /// deletes the partial file and rethrows.
         /// </summary>
         public static void ConvertLargeWordFormatOptimized(
-    WordsXtra sourceDoc,
+    Document sourceDoc,
     string outputFolder,
     string fileName,
     SaveFormat format,
@@ -430,7 +429,7 @@ namespace Document_Viewer.ViewModels.Converters
                 if (sectionCount == 0)
                     return;
 
-                WordsXtra targetDoc = new WordsXtra();
+                Document targetDoc = new Document();
 
                 // A new Document starts with a default section, which is removed here so the
                 // output holds only the imported sections.
@@ -497,7 +496,7 @@ namespace Document_Viewer.ViewModels.Converters
         /// paragraph on that page. Null or blank input does nothing, and all errors are logged
         /// rather than thrown.
         /// </summary>
-        public static void AddWordWatermark(WordsXtra? doc, string? text, LogGenerator logger)
+        public static void AddWordWatermark(Document? doc, string? text, LogGenerator logger)
         {
             try
             {
@@ -617,7 +616,7 @@ namespace Document_Viewer.ViewModels.Converters
         /// the map.
         /// </summary>
         private static Dictionary<int, Paragraph> FindPageAnchors(
-        WordsXtra doc,
+        Document doc,
         LayoutCollector collector,
         NodeCollection paragraphs,
         int totalPages)
@@ -688,7 +687,7 @@ namespace Document_Viewer.ViewModels.Converters
                 if (watermarkPngBytes is null || watermarkPngBytes.Length == 0)
                     return;
 
-                WordsXtra? doc = anchor.Document as WordsXtra;
+                Document? doc = anchor.Document as Document;
                 if (doc is null)
                     return;
 
@@ -787,7 +786,7 @@ namespace Document_Viewer.ViewModels.Converters
 
 
         private static void ConvertWordToPdfOptimized(
-                WordsXtra sourceDoc,
+                Document sourceDoc,
                 string outputFolder,
                 string fileName,
                 LogGenerator logger,
@@ -894,7 +893,7 @@ namespace Document_Viewer.ViewModels.Converters
         /// ConvertSingle.
         /// </summary>
         private static void ConvertWordToPptx(
-                WordsXtra sourceDoc,
+                Document sourceDoc,
                 string outputFolder,
                 string fileName,
                 LicenseApi.ToolVersion m_ToolVersion,
@@ -1005,7 +1004,7 @@ namespace Document_Viewer.ViewModels.Converters
         /// extensions throw, and a partial output file is deleted.
         /// </summary>
         public static void ConvertToWordFormat(
-    WordsXtra sourceDoc,
+    Document sourceDoc,
     string outputFolder,
     string fileName,
     LicenseApi.ToolVersion  m_ToolVersion,
@@ -1411,7 +1410,7 @@ namespace Document_Viewer.ViewModels.Converters
                 computedHeight += 20;
 
                 // Create a new Word document to host the shape
-                WordsXtra tempDoc = new WordsXtra();
+                Document tempDoc = new Document();
                 Section section = tempDoc.Sections[0];
                 // The temporary page is sized exactly to the rotated box with zero margins, so the
                 // rendered PNG holds only the watermark and its size matches the out dimensions.
