@@ -588,14 +588,14 @@ namespace Document_Viewer.ViewModels.Converters
                 List<string> batchFiles = new List<string>();
                 Stopwatch sw = new Stopwatch();
 
-                // Each batch holds exactly one page, so end always equals start and the page array
-                // has one element. The Math.Min form still keeps end within totalPages if the step
-                // is widened.
-                for (int start = 1; start <= totalPages; start += 1)
+                // Each batch holds ConvBatchSize pages, which is one, so end always equals start and
+                // the page array has one element. The Math.Min form still keeps end within
+                // totalPages if the step is widened.
+                for (int start = 1; start <= totalPages; start += ConvBatchSize)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    int end = Math.Min(start + 1 - 1, totalPages);
+                    int end = Math.Min(start + ConvBatchSize - 1, totalPages);
                     int[] pages = Enumerable.Range(start, end - start + 1).ToArray();
 
                     // The part index is zero-padded to five digits, so name order matches page
@@ -991,7 +991,7 @@ namespace Document_Viewer.ViewModels.Converters
                 }
 
                 // Other document formats continue through the Aspose.Words path.
-                using (MemoryStream tempPdf = new MemoryStream())
+                using (MemoryStream tempDocx = new MemoryStream())
                 {
                     LoadOptions loadOptions = new XpsLoadOptions();
 
@@ -1011,14 +1011,14 @@ namespace Document_Viewer.ViewModels.Converters
 
                         ct.ThrowIfCancellationRequested();
 
-                        pdfDoc.Save(tempPdf, docOptions);
+                        pdfDoc.Save(tempDocx, docOptions);
                         ct.ThrowIfCancellationRequested();
                         pdfDoc.FreeMemory();
                     }
 
-                    tempPdf.Position = 0;
+                    tempDocx.Position = 0;
 
-                    Aspose.Words.Document wordDoc = new Aspose.Words.Document(tempPdf);
+                    Aspose.Words.Document wordDoc = new Aspose.Words.Document(tempDocx);
                     // The watermark is added to the in-memory Words document, so every derived
                     // format carries it.
                     if (toolVersion == ToolVersion.Demo || toolVersion == ToolVersion.Trail)
@@ -1352,9 +1352,7 @@ namespace Document_Viewer.ViewModels.Converters
 
             try
             {
-                string safeFileName = GetSafeFileNameFromXps(xpsPath);
-
-                fileName = safeFileName;
+                fileName = GetSafeFileNameFromXps(xpsPath);
 
                 // Images go into a per-document subfolder; its name comes from the sanitised file
                 // name, not the fileName argument.
