@@ -264,7 +264,7 @@ p{{color:#555;}}
                         lineNo++;
                     }
                 }
-                string html = $@"
+                return $@"
 <!DOCTYPE html>
 <html>
 <head>
@@ -350,8 +350,6 @@ html, body {{
 </body>
 
 </html>";
-
-                return html;
             }
             catch (OperationCanceledException)
             {
@@ -1714,8 +1712,7 @@ html,body
                 // PNG size. The whole page is built in memory on a worker thread.
                 foreach (MemoryStream ms in pageImages)
                 {
-                    byte[] bytes = ms.ToArray();
-                    string base64 = Convert.ToBase64String(bytes);
+                    string base64 = Convert.ToBase64String(ms.ToArray());
                     sb.Append($@"
 <div class='page'>
 <img src='data:image/png;base64,{base64}'/>
