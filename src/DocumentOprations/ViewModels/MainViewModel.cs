@@ -67,7 +67,6 @@ namespace DocumentOprations.ViewModels
             {
 
                 m_ToolVersion = toolVersion;
-                int ind = GetObject.GetToolObject().GetToolIndex();
                
                 visible = true;
                 // The Next button text only changes when the tool index is 31; for other tools it
@@ -95,7 +94,6 @@ namespace DocumentOprations.ViewModels
 
 
 
-                selectedFiles = null;
                 // Every incoming file starts selected.
                 foreach (FileItem item in File)
                 {
