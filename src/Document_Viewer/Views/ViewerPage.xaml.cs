@@ -1885,7 +1885,7 @@ html,body
             // already finished or timed out.
             _navTcs?.TrySetResult(true);
         }
-        private static string HttpUtilityJsEscape(string html)
+        private static string ToUtf8Base64(string html)
         {
             return Convert.ToBase64String(
         Encoding.UTF8.GetBytes(html));
